@@ -22,12 +22,11 @@ namespace Updater.Tests
         [Fact]
         public void Config_reads_and_saves_the_settings()
         {
-            var settings = new Config("AppSettings").AppSettings;
-            Assert.Equal("Updater", settings.Header);
-            Assert.Equal("MyApp.exe", settings.AppName);
-            Assert.Equal("localhost:6666", settings.ServerAddress);
-
             var config = new Config("AppSettings");
+            Assert.Equal("Updater", config.AppSettings.Header);
+            Assert.Equal("MyApp.exe", config.AppSettings.AppName);
+            Assert.Equal("localhost:6666", config.AppSettings.ServerAddress);
+
             config.AppSettings.Header = "Changed";
             config.Save();
             try
