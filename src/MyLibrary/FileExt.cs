@@ -94,8 +94,12 @@ namespace MyLibrary
                 // Удаляю файл и перезаписываю с сервера
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                 Exception exception;
+                // Ждём минуту, пока файл не освободят (например, закроют приложение), затем ошибка
+                int attempts = 0;
                 while (!TryFileDelete(fileName, out exception))
                 {
+                    if (++attempts == 60)
+                        throw exception;
                     reportProgressDelegate(-1, exception.Message);
 
                     Thread.Sleep(1000);

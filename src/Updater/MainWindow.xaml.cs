@@ -56,7 +56,7 @@ namespace Updater
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             var factory = new ChannelFactory<IUpdaterServer>("Updater");
-            factory.Endpoint.Address = new EndpointAddress(string.Format("http://{0}/UpdaterServer/{1}", _Config.AppSettings.ServerAddress, _Config.AppSettings.AppName));
+            factory.Endpoint.Address = new EndpointAddress(string.Format("{0}://{1}/UpdaterServer/{2}", factory.Endpoint.Binding.Scheme, _Config.AppSettings.ServerAddress, _Config.AppSettings.AppName));
             _ServiceClient = factory.CreateChannel();
 
             InitializeComponent();
