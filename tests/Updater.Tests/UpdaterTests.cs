@@ -80,7 +80,7 @@ namespace Updater.Tests
             try
             {
                 var factory = new ChannelFactory<IUpdaterServer>("Updater");
-                factory.Endpoint.Address = new EndpointAddress(string.Format("http://{0}/UpdaterServer/{1}", config.AppSettings.ServerAddress, config.AppSettings.AppName));
+                factory.Endpoint.Address = new EndpointAddress(string.Format("{0}://{1}/UpdaterServer/{2}", factory.Endpoint.Binding.Scheme, config.AppSettings.ServerAddress, config.AppSettings.AppName));
                 var serviceClient = factory.CreateChannel();
 
                 long total = -1, progress = 0;
